@@ -108,7 +108,7 @@ namespace DalriTec
 
             try
             {
-                var api = new ApiClient("https://timeclock.example");
+                var api = new ApiClient(_config.ServerUrl);
                 var result = await api.ActivateAsync(licenseKey, _config.DeviceName);
 
                 // The config is changed and saved only after ActivateAsync returns, so a failed

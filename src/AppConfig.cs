@@ -12,6 +12,8 @@ namespace DalriTec
         public string LicenseKey { get; set; }
         public string DeviceName { get; set; }
         public string CompanyName { get; set; }
+        // The server that ActivationForm and ScanForm talk to. A file without it keeps this default.
+        public string ServerUrl { get; set; } = "https://timeclock.example";
 
         private static string FilePath
         {
