@@ -1,11 +1,15 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
+using System.Net;
 using System.Windows.Forms;
 
 namespace DalriTec
 {
     /// <summary>
-    /// Main window. The card reader types a card's UID and Enter into the focused box.
+    /// Main window. The card reader types a card's UID and Enter into the focused box; every 60
+    /// seconds the server is asked for a restart or update command.
     /// </summary>
     public class ScanForm : Form
     {
@@ -14,6 +18,7 @@ namespace DalriTec
         private TextBox _cardBox;
         private Label _nameLabel;
         private Label _detailLabel;
+        private Timer _pollTimer;
 
         public ScanForm(AppConfig config)
         {
@@ -82,6 +87,9 @@ namespace DalriTec
             Controls.Add(background);
             ActiveControl = _cardBox;
 
+            _pollTimer = new Timer { Interval = 60000 };
+            _pollTimer.Tick += OnPollTick;
+            _pollTimer.Start();
         }
 
         private async void OnCardKeyDown(object sender, KeyEventArgs e)
@@ -112,6 +120,35 @@ namespace DalriTec
                 _nameLabel.ForeColor = Color.FromArgb(220, 38, 38);
                 _nameLabel.Text = ex.Message;
                 _detailLabel.Text = "";
+            }
+        }
+
+        private async void OnPollTick(object sender, EventArgs e)
+        {
+            var poll = await _api.PollAsync(_config.LicenseKey);
+            if (poll.Restart)
+            {
+                Application.Restart();
+            }
+            else if (poll.Update && !string.IsNullOrEmpty(poll.UpdateUrl))
+            {
+                try
+                {
+                    // Saved under the name the URL ends with, then started so it can replace this
+                    // program once it has exited.
+                    var path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(poll.UpdateUrl).AbsolutePath));
+                    using (var client = new WebClient())
+                    {
+                        await client.DownloadFileTaskAsync(poll.UpdateUrl, path);
+                    }
+
+                    Process.Start(path);
+                    Application.Exit();
+                }
+                catch (WebException)
+                {
+                    // The program keeps running and the next poll tries again.
+                }
             }
         }
     }
