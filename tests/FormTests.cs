@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -74,6 +75,23 @@ namespace DalriTec.Tests
                 Ui.WaitUntil(() => Ui.Shows(form, "Kart tanımlı değil."));
                 Assert.Equal(Color.FromArgb(220, 38, 38), Ui.All(form).First(c => c.Text == "Kart tanımlı değil.").ForeColor);
                 Assert.Contains("FFFF0000", server.Requests.Single());
+            }
+        }
+
+        [Fact]
+        public void GradientPanel_PaintsIndigoToWhite_AndNothingWhenEmpty()
+        {
+            var onPaint = typeof(GradientPanel).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic);
+            using (var panel = new GradientPanel { Size = new Size(20, 100) })
+            using (var bitmap = new Bitmap(20, 100))
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                onPaint.Invoke(panel, new object[] { new PaintEventArgs(graphics, panel.ClientRectangle) });
+                Assert.True(bitmap.GetPixel(10, 0).B > bitmap.GetPixel(10, 0).R + 100);
+                Assert.True(bitmap.GetPixel(10, 99).R > 240 && bitmap.GetPixel(10, 99).G > 240);
+
+                panel.Size = Size.Empty;
+                onPaint.Invoke(panel, new object[] { new PaintEventArgs(graphics, panel.ClientRectangle) });
             }
         }
     }
