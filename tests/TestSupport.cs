@@ -70,7 +70,10 @@ namespace DalriTec.Tests
         }
     }
 
-    /// <summary>Points the application-data folder (XDG_CONFIG_HOME under Mono) at a new temporary folder.</summary>
+    /// <summary>
+    /// Points the application-data folder (XDG_CONFIG_HOME under Mono) at a new temporary folder, and
+    /// puts back the thread's synchronization context that Ui.Show or Program.Main replaced.
+    /// </summary>
     internal sealed class TempSettings : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
