@@ -122,7 +122,7 @@ namespace DalriTec
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            catch (ApiException ex)
+            catch (Exception ex)
             {
                 // Set back to red because the progress message turned the label grey.
                 _statusLabel.ForeColor = Color.FromArgb(220, 38, 38);

@@ -77,7 +77,7 @@ namespace DalriTec
 
             return new ActivateResult
             {
-                CompanyName = company != null && company.ContainsKey("name")
+                CompanyName = company != null && company.ContainsKey("name") && company["name"] != null
                     ? company["name"].ToString()
                     : "",
                 PersonnelCount = personnel != null
@@ -108,14 +108,14 @@ namespace DalriTec
             var body = await PostAsync("/api/device/scan", payload, licenseKey);
 
             DateTime loggedAt;
-            // The result of TryParse is ignored on purpose. A missing or unparsable time leaves
+            // The result of TryParse is ignored on purpose. A missing, null or unparsable time leaves
             // default(DateTime), which is replaced with DateTime.Now below.
-            DateTime.TryParse(body.ContainsKey("logged_at") ? body["logged_at"].ToString() : null, out loggedAt);
+            DateTime.TryParse(body.ContainsKey("logged_at") && body["logged_at"] != null ? body["logged_at"].ToString() : null, out loggedAt);
 
             return new ScanResult
             {
-                PersonnelName = body.ContainsKey("personnel_name") ? body["personnel_name"].ToString() : "",
-                Direction = body.ContainsKey("direction") ? body["direction"].ToString() : "",
+                PersonnelName = body.ContainsKey("personnel_name") && body["personnel_name"] != null ? body["personnel_name"].ToString() : "",
+                Direction = body.ContainsKey("direction") && body["direction"] != null ? body["direction"].ToString() : "",
                 LoggedAt = loggedAt == default(DateTime) ? DateTime.Now : loggedAt.ToLocalTime()
             };
         }
@@ -198,7 +198,7 @@ namespace DalriTec
                 {
                     // Without a server message this shows the status code, e.g. "İşlem başarısız
                     // (500)."
-                    throw new ApiException(body != null && body.ContainsKey("message")
+                    throw new ApiException(body != null && body.ContainsKey("message") && body["message"] != null
                         ? body["message"].ToString()
                         : "İşlem başarısız (" + (int)response.StatusCode + ").");
                 }
